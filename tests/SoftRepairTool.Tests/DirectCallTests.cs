@@ -1,0 +1,51 @@
+using System.IO;
+using System.Net;
+using Xunit;
+namespace SoftRepairTool.Tests
+{
+    /// <summary>One download and the URL text, called in this process against the stand-in server.</summary>
+    public class DirectCallTests
+    {
+        [Fact]
+        public void DownloadsAServedFileAndReportsAMissingOne()
+        {
+            using (UpdateServer server = new UpdateServer())
+            {
+                server.Write("box/a.txt", "hello");
+                string info = "";
+                downLoadFile down = new downLoadFile(null, "0");
+                down.ShowPercent += Precent => { };
+                down.OutInfo += text => info += text;
+                string target = Path.Combine(server.NewFolder(), "a.txt");
+                string files = "http://127.0.0.1:" + server.Port + "/files/";
+
+                Assert.Equal(1, down.DeownloadFile(target, files + "5d41402abc4b2a76b9719d911017c592.file"));
+                Assert.Equal("hello", File.ReadAllText(target));
+                File.Delete(target);
+                Assert.Equal(1, down.DeownloadFileWithBreakPoint(target, files + "5d41402abc4b2a76b9719d911017c592.file"));
+                Assert.Equal("hello", File.ReadAllText(target));
+
+                Assert.Equal(0, down.DeownloadFile(target, files + "00000000000000000000000000000000.file"));
+                Assert.Contains("404", info);
+            }
+        }
+
+        [Fact]
+        public void GetsTheTextAndStatusOfAnAnswer()
+        {
+            using (UpdateServer server = new UpdateServer())
+            {
+                server.Write("box/a.txt", "hello");
+                string check = "http://127.0.0.1:" + server.Port + "/CheckUpdate.php?skey=";
+
+                Rwx.Comp.ResponseResult result = downLoadFile.GetUrlText(check + "box");
+                Assert.Equal(HttpStatusCode.OK, result.CurrHttpStatuCode);
+                Assert.Equal(32, result.ResponseData.Length);
+                Assert.Equal(HttpStatusCode.NotFound, downLoadFile.GetUrlText(check + "nobox").CurrHttpStatuCode);
+
+                Assert.Equal(result.ResponseData, downLoadFile.GetUrlText2(new System.Uri(check + "box")));
+                Assert.Null(downLoadFile.GetUrlText2(new System.Uri(check + "box&isFull=True")));
+            }
+        }
+    }
+}
