@@ -238,8 +238,8 @@ namespace SoftRepairTool
                     while (contentSize > 0)
                     {
                         fs.Write(btArray, 0, contentSize);
-                        contentSize = StreamReader.Read(btArray, 0, 512);
                         FileCurSize += contentSize;
+                        contentSize = StreamReader.Read(btArray, 0, 512);
                         _Precent =(int)Math.Round(FileCurSize / FileSize * 100, 0);
                         ShowPercent(_Precent);
                     }
@@ -319,8 +319,8 @@ namespace SoftRepairTool
                     while (contentSize > 0)
                     {
                         fs.Write(btArray, 0, contentSize);
-                        contentSize = StreamReader.Read(btArray, 0, 512);
                         FileCurSize += contentSize;
+                        contentSize = StreamReader.Read(btArray, 0, 512);
                         _Precent = (int)Math.Round(FileCurSize / FileSize * 100, 0);
                         ShowPercent(_Precent);
                     }

@@ -18,6 +18,7 @@ namespace SoftRepairTool.Tests
                 string output = server.Run(install, "0");
                 Assert.Contains("检测出需要修复的文件数量：3个", output);
                 Assert.Contains("修复完成", output);
+                Assert.EndsWith("100%", output.Substring(0, output.LastIndexOf('%') + 1));
                 Assert.Equal("main", File.ReadAllText(Path.Combine(install, "启动程序.exe")));
                 Assert.Equal("b", File.ReadAllText(Path.Combine(install, "sub/b.txt")));
                 Assert.Equal("r", File.ReadAllText(Path.Combine(install, "save/Routers/r.txt")));
