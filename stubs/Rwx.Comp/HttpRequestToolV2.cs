@@ -45,7 +45,7 @@ namespace Rwx.Comp
             catch (Exception ex)
             {
                 result.ErrorTips = ex.Message;
-                HttpWebResponse response = ex is WebException ? ((WebException)ex).Response as HttpWebResponse : null;
+                HttpWebResponse response = (ex as WebException)?.Response as HttpWebResponse;
                 if (response != null)
                 {
                     result.CurrHttpStatuCode = response.StatusCode;

@@ -3,9 +3,19 @@ using System.Net;
 using Xunit;
 namespace SoftRepairTool.Tests
 {
-    /// <summary>One download and the URL text, called in this process against the stand-in server.</summary>
+    /// <summary>The file MD5, one download and the URL text, called in this process.</summary>
     public class DirectCallTests
     {
+        [Fact]
+        public void GetsLowercaseMd5OfAFileAndEmptyForAMissingOne()
+        {
+            string path = Path.GetTempFileName();
+            File.WriteAllText(path, "abc");
+            Assert.Equal("900150983cd24fb0d6963f7d28e17f72", downLoadFile.GetMD5HashFromFile(path));
+            File.Delete(path);
+            Assert.Equal("", downLoadFile.GetMD5HashFromFile(path));
+        }
+
         [Fact]
         public void DownloadsAServedFileAndReportsAMissingOne()
         {
