@@ -180,7 +180,7 @@ namespace SoftRepairTool
         {
             try
             {
-                FileStream file = new FileStream(fileName, System.IO.FileMode.Open);
+                FileStream file = new FileStream(fileName, System.IO.FileMode.Open, FileAccess.Read);
                 System.Security.Cryptography.MD5 md5 = new System.Security.Cryptography.MD5CryptoServiceProvider();
                 byte[] retVal = md5.ComputeHash(file);
                 file.Close();
@@ -210,15 +210,16 @@ namespace SoftRepairTool
             int Value = 0;
             long fileLength = 0;
             FileStream fs = null;
-            if (File.Exists(strFileName))
+            string tempFileName = strFileName + ".tmp";//下载成功后才替换原文件
+            if (File.Exists(tempFileName))
             {
-                File.Delete(strFileName);
-                fs = new System.IO.FileStream(strFileName, System.IO.FileMode.Create);
+                File.Delete(tempFileName);
+                fs = new System.IO.FileStream(tempFileName, System.IO.FileMode.Create);
                 fileLength = 0;
             }
             else
             {
-                fs = new System.IO.FileStream(strFileName, System.IO.FileMode.Create);
+                fs = new System.IO.FileStream(tempFileName, System.IO.FileMode.Create);
                 fileLength = 0;
             }
 
@@ -275,6 +276,7 @@ namespace SoftRepairTool
                     fs.Close();
                 }
             }
+            ReplaceWithDownloaded(tempFileName, strFileName, Value);
 
             return Value;
         }
@@ -290,15 +292,16 @@ namespace SoftRepairTool
             int Value = 0;
             long fileLength = 0;
             FileStream fs = null;
-            if (File.Exists(strFileName))
+            string tempFileName = strFileName + ".tmp";//下载成功后才替换原文件
+            if (File.Exists(tempFileName))
             {
-                File.Delete(strFileName);
-                fs = new System.IO.FileStream(strFileName, System.IO.FileMode.Create);
+                File.Delete(tempFileName);
+                fs = new System.IO.FileStream(tempFileName, System.IO.FileMode.Create);
                 fileLength = 0;
             }
             else
             {
-                fs = new System.IO.FileStream(strFileName, System.IO.FileMode.Create);
+                fs = new System.IO.FileStream(tempFileName, System.IO.FileMode.Create);
                 fileLength = 0;
             }
 
@@ -356,8 +359,24 @@ namespace SoftRepairTool
                     fs.Close();
                 }
             }
+            ReplaceWithDownloaded(tempFileName, strFileName, Value);
 
             return Value;
+        }
+
+        /// <summary>
+        /// 下载成功时用临时文件替换原文件，失败时删除临时文件
+        /// </summary>
+        private static void ReplaceWithDownloaded(string tempFileName, string strFileName, int Value)
+        {
+            if (Value == 1)
+            {
+                if (File.Exists(strFileName))
+                    File.Delete(strFileName);
+                File.Move(tempFileName, strFileName);
+            }
+            else
+                File.Delete(tempFileName);
         }
         #endregion
 
@@ -411,6 +430,15 @@ namespace SoftRepairTool
                 File.AppendAllText(FilePath, "[" + DateTime.Now.ToString() + "]" + Msg + "\r\n");
             }
             catch { }
+        }
+
+        /// <summary>
+        /// 路径是否在exe目录之内
+        /// </summary>
+        private bool IsInBasicPath(string FilePath)
+        {
+            string Root = Path.GetFullPath(BasicPath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            return Path.GetFullPath(FilePath.Replace('\\', Path.DirectorySeparatorChar)).StartsWith(Root, StringComparison.Ordinal);
         }
 
         public bool CheckSetUp()
@@ -468,6 +496,8 @@ namespace SoftRepairTool
             {
                 _Precent = 0;
                 FileCurCount = 0;
+                FileSize = 0;
+                FileCurSize = 0;
                 UpdateFileList UpdateList = new UpdateFileList();
                 List<string> NeedCreateDir = new List<string>();
                 OutInfo("正在从服务器获取信息...");
@@ -513,6 +543,8 @@ namespace SoftRepairTool
                     if (ufl != null && ufl.files != null && ufl.files.Count>0)
                     {
                         RouterVesion = ufl.version;//覆盖版本文件
+                        if (baseurl == null)
+                            baseurl = ufl.baseurl;//未取到产品列表时用路由器列表的地址
                         NeedCreateDir.Add(@"save\Routers\");//需要修复的路径
                         foreach (UpdateFile uf in ufl.files)
                         {
@@ -546,6 +578,7 @@ namespace SoftRepairTool
                 OutInfo(string.Format("检测出需要修复的文件数量：{0}个，总大小：{1}B", FileCount, FileSize));
                 //****开始修复*****//
                 string log="";
+                bool AllDownloaded = true;
                 foreach (UpdateFile uf in DiffList.files)
                 {
                     FileCurCount++;
@@ -554,7 +587,7 @@ namespace SoftRepairTool
                     log = string.Format("正在修复第个{0}/{1}个文件：{2}", FileCurCount, DiffList.files.Count,uf.filename);
                     OutInfo(log);
                     SaveLog(log,"SyncLog");
-                    int downloadresult = DeownloadFile(downloadlocalfilename, Path.Combine(baseurl, uf.hash+".file"));
+                    int downloadresult = IsInBasicPath(downloadlocalfilename) ? DeownloadFile(downloadlocalfilename, Path.Combine(baseurl, uf.hash+".file")) : 0;
                     if (downloadresult == 0)
                     {
                         OutInfo(uf.filename + "下载失败！");
@@ -563,10 +596,15 @@ namespace SoftRepairTool
                     {
                         OutInfo("请求下载api失败,请尝试修改你的dns");
                     }
+                    if (downloadresult != 1)
+                        AllDownloaded = false;
                 }
 
-                WriteVersionFile(VersionFilePath, version);
-                WriteVersionFile(VersionRouterPath, RouterVesion);
+                if (AllDownloaded)//有文件未修复时不写版本文件，下次检测仍需修复
+                {
+                    WriteVersionFile(VersionFilePath, version);
+                    WriteVersionFile(VersionRouterPath, RouterVesion);
+                }
                 DownloadComplete(sender);
             }
             catch (Exception ex)

@@ -37,6 +37,7 @@ namespace SoftRepairTool.Tests
 
                 Assert.Equal(0, down.DeownloadFile(target, files + "00000000000000000000000000000000.file"));
                 Assert.Contains("404", info);
+                Assert.Equal("hello", File.ReadAllText(target));
             }
         }
 

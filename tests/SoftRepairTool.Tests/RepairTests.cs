@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using Xunit;
 namespace SoftRepairTool.Tests
@@ -52,6 +53,26 @@ namespace SoftRepairTool.Tests
         }
 
         [Fact]
+        public void KeepsDownloadsInsideTheFolderAndWritesNoVersionWhenOneFails()
+        {
+            using (UpdateServer server = new UpdateServer())
+            {
+                server.Write("box/a.txt", "a");
+                server.Write("router/r.txt", "r");
+                string name = Path.GetRandomFileName();
+                // MONO_IOMAP would turn the backslash of this name into a separator here; touch keeps it
+                Process.Start("touch", "\"" + Path.Combine(server.Data, "box", "..\\" + name) + "\"").WaitForExit();
+                string install = server.NewInstall();
+
+                string output = server.Run(install, "0");
+                Assert.Contains("..\\" + name + "下载失败！", output);
+                Assert.False(File.Exists(Path.Combine(install, "..", name)));
+                Assert.Equal("a", File.ReadAllText(Path.Combine(install, "a.txt")));
+                Assert.False(File.Exists(Path.Combine(install, "VersionConfig.cfg")));
+            }
+        }
+
+        [Fact]
         public void ReportsAnEmptyFileListAndAnUnknownProduct()
         {
             using (UpdateServer server = new UpdateServer())
@@ -62,6 +83,7 @@ namespace SoftRepairTool.Tests
                 string output = server.Run(server.NewInstall(), "1");
                 Assert.Contains("获取的基础数据格式错误", output);
                 Assert.Contains("检测出需要修复的文件数量：1个", output);
+                Assert.Contains("修复完成", output);
 
                 output = server.Run(server.NewInstall(), "4");
                 Assert.Contains("获取基础数据失败，http错误码=NotFound", output);
