@@ -26,7 +26,7 @@ namespace SoftRepairTool
 
         private string baseurl;
         private string version;
-        private string RouterVesion;
+        private string RouterVersion;
         private System.Collections.Hashtable ProductName = new System.Collections.Hashtable();
 
         static Rwx.Comp.HttpRequestToolV2 httpTools = new Rwx.Comp.HttpRequestToolV2();
@@ -198,14 +198,14 @@ namespace SoftRepairTool
             }
         }
 
-        #region deleteFile
+        #region downloadFile
         /// <summary>  
         /// 下载文件  
         /// </summary>  
         /// <param name="strFileName">下载文件保存路径</param>  
         /// <param name="file">下载文件地址</param>  
         /// <returns>等于0为下载失败，等于1为下载成功</returns>  
-        public int DeownloadFile(string strFileName,string file)
+        public int DownloadFile(string strFileName,string file)
         {
             int Value = 0;
             long fileLength = 0;
@@ -287,7 +287,7 @@ namespace SoftRepairTool
         /// <param name="strFileName">下载文件保存路径</param>  
         /// <param name="file">下载文件地址</param>  
         /// <returns>等于0为下载失败，等于1为下载成功</returns>  
-        public int DeownloadFileWithBreakPoint(string strFileName, string file)
+        public int DownloadFileWithBreakPoint(string strFileName, string file)
         {
             int Value = 0;
             long fileLength = 0;
@@ -542,7 +542,7 @@ namespace SoftRepairTool
                     UpdateFileList ufl = SoftRepairTool.Utils.JsonConverterV2.DeserializeObject<UpdateFileList>(result.ResponseData);
                     if (ufl != null && ufl.files != null && ufl.files.Count>0)
                     {
-                        RouterVesion = ufl.version;//覆盖版本文件
+                        RouterVersion = ufl.version;//覆盖版本文件
                         if (baseurl == null)
                             baseurl = ufl.baseurl;//未取到产品列表时用路由器列表的地址
                         NeedCreateDir.Add(@"save\Routers\");//需要修复的路径
@@ -587,7 +587,7 @@ namespace SoftRepairTool
                     log = string.Format("正在修复第个{0}/{1}个文件：{2}", FileCurCount, DiffList.files.Count,uf.filename);
                     OutInfo(log);
                     SaveLog(log,"SyncLog");
-                    int downloadresult = IsInBasicPath(downloadlocalfilename) ? DeownloadFile(downloadlocalfilename, Path.Combine(baseurl, uf.hash+".file")) : 0;
+                    int downloadresult = IsInBasicPath(downloadlocalfilename) ? DownloadFile(downloadlocalfilename, Path.Combine(baseurl, uf.hash+".file")) : 0;
                     if (downloadresult == 0)
                     {
                         OutInfo(uf.filename + "下载失败！");
@@ -603,7 +603,7 @@ namespace SoftRepairTool
                 if (AllDownloaded)//有文件未修复时不写版本文件，下次检测仍需修复
                 {
                     WriteVersionFile(VersionFilePath, version);
-                    WriteVersionFile(VersionRouterPath, RouterVesion);
+                    WriteVersionFile(VersionRouterPath, RouterVersion);
                 }
                 DownloadComplete(sender);
             }

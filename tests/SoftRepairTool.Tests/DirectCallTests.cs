@@ -29,13 +29,13 @@ namespace SoftRepairTool.Tests
                 string target = Path.Combine(server.NewFolder(), "a.txt");
                 string files = "http://127.0.0.1:" + server.Port + "/files/";
 
-                Assert.Equal(1, down.DeownloadFile(target, files + "5d41402abc4b2a76b9719d911017c592.file"));
+                Assert.Equal(1, down.DownloadFile(target, files + "5d41402abc4b2a76b9719d911017c592.file"));
                 Assert.Equal("hello", File.ReadAllText(target));
                 File.Delete(target);
-                Assert.Equal(1, down.DeownloadFileWithBreakPoint(target, files + "5d41402abc4b2a76b9719d911017c592.file"));
+                Assert.Equal(1, down.DownloadFileWithBreakPoint(target, files + "5d41402abc4b2a76b9719d911017c592.file"));
                 Assert.Equal("hello", File.ReadAllText(target));
 
-                Assert.Equal(0, down.DeownloadFile(target, files + "00000000000000000000000000000000.file"));
+                Assert.Equal(0, down.DownloadFile(target, files + "00000000000000000000000000000000.file"));
                 Assert.Contains("404", info);
                 Assert.Equal("hello", File.ReadAllText(target));
             }
