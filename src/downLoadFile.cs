@@ -224,23 +224,23 @@ namespace SoftRepairTool
             }
 
             System.Net.HttpWebRequest httpRequest = null;
-            System.IO.Stream StreamReader = null;
+            System.IO.Stream ResponseStream = null;
             try
             {
                 httpRequest = (System.Net.HttpWebRequest)System.Net.HttpWebRequest.Create(@file);
                 if (fileLength > 0)  //断点续传核心，设置远程访问文件流的起始位置  
                     httpRequest.AddRange((int)fileLength);
-                StreamReader = httpRequest.GetResponse().GetResponseStream();
+                ResponseStream = httpRequest.GetResponse().GetResponseStream();
                 byte[] btArray = new byte[512];
                 int contentSize = 0;
-                if (StreamReader != null)
+                if (ResponseStream != null)
                 {
-                    contentSize = StreamReader.Read(btArray, 0, 512);
+                    contentSize = ResponseStream.Read(btArray, 0, 512);
                     while (contentSize > 0)
                     {
                         fs.Write(btArray, 0, contentSize);
                         FileCurSize += contentSize;
-                        contentSize = StreamReader.Read(btArray, 0, 512);
+                        contentSize = ResponseStream.Read(btArray, 0, 512);
                         _Precent =(int)Math.Round(FileCurSize / FileSize * 100, 0);
                         ShowPercent(_Precent);
                     }
@@ -262,10 +262,10 @@ namespace SoftRepairTool
             }
             finally
             {
-                if (StreamReader != null)
+                if (ResponseStream != null)
                 {
-                    StreamReader.Close();
-                    StreamReader.Dispose();
+                    ResponseStream.Close();
+                    ResponseStream.Dispose();
                 }
                 if (httpRequest != null)
                 {
@@ -306,24 +306,24 @@ namespace SoftRepairTool
             }
 
             System.Net.HttpWebRequest httpRequest=null;
-            System.IO.Stream StreamReader=null;
+            System.IO.Stream ResponseStream=null;
 
             try
             {
                 httpRequest = (System.Net.HttpWebRequest)System.Net.HttpWebRequest.Create(@file);
                 if (fileLength > 0)  //断点续传核心，设置远程访问文件流的起始位置  
                     httpRequest.AddRange((int)fileLength);
-                StreamReader = httpRequest.GetResponse().GetResponseStream();
+                ResponseStream = httpRequest.GetResponse().GetResponseStream();
                 byte[] btArray = new byte[512];
                 int contentSize = 0;
-                if (StreamReader != null)
+                if (ResponseStream != null)
                 {
-                    contentSize = StreamReader.Read(btArray, 0, 512);
+                    contentSize = ResponseStream.Read(btArray, 0, 512);
                     while (contentSize > 0)
                     {
                         fs.Write(btArray, 0, contentSize);
                         FileCurSize += contentSize;
-                        contentSize = StreamReader.Read(btArray, 0, 512);
+                        contentSize = ResponseStream.Read(btArray, 0, 512);
                         _Precent = (int)Math.Round(FileCurSize / FileSize * 100, 0);
                         ShowPercent(_Precent);
                     }
@@ -345,10 +345,10 @@ namespace SoftRepairTool
             }
             finally
             {
-                if (StreamReader != null)
+                if (ResponseStream != null)
                 {
-                    StreamReader.Close();
-                    StreamReader.Dispose();
+                    ResponseStream.Close();
+                    ResponseStream.Dispose();
                 }
                 if (httpRequest != null)
                 {
