@@ -142,9 +142,7 @@ namespace SoftRepairTool
                 rStream = Response.GetResponseStream();
                 rStreamReader = new StreamReader(rStream, Coding);
 
-                string sResult = rStreamReader.ReadToEnd();
-
-                return sResult;
+                return rStreamReader.ReadToEnd();
             }
             catch (WebException ex)
             {
@@ -172,8 +170,7 @@ namespace SoftRepairTool
         public static Rwx.Comp.ResponseResult GetUrlText(string Uri, Encoding Coding, int TimeOut)
         {
             Dictionary<HttpRequestHeader, string> RequestHeaders = new Dictionary<HttpRequestHeader, string>();
-            Rwx.Comp.ResponseResult result = httpTools.SendRequest(Uri, TimeOut, "GET", null, Coding, Coding, false, RequestHeaders, "*/*", @"User-Agent:Mozilla/5.0 (Windows NT 6.1; WOW64) AppleWebKit/537.36 (KHTML, like Gecko) Chrome/40.0.2214.94 Safari/537.36", false, false, false);
-            return result;
+            return httpTools.SendRequest(Uri, TimeOut, "GET", null, Coding, Coding, false, RequestHeaders, "*/*", @"User-Agent:Mozilla/5.0 (Windows NT 6.1; WOW64) AppleWebKit/537.36 (KHTML, like Gecko) Chrome/40.0.2214.94 Safari/537.36", false, false, false);
         }
 
         public static string GetMD5HashFromFile(string fileName)
@@ -229,7 +226,7 @@ namespace SoftRepairTool
             {
                 httpRequest = (System.Net.HttpWebRequest)System.Net.HttpWebRequest.Create(@file);
                 if (fileLength > 0)  //断点续传核心，设置远程访问文件流的起始位置  
-                    httpRequest.AddRange((int)fileLength);
+                    httpRequest.AddRange(fileLength);
                 ResponseStream = httpRequest.GetResponse().GetResponseStream();
                 byte[] btArray = new byte[512];
                 int contentSize = 0;
@@ -312,7 +309,7 @@ namespace SoftRepairTool
             {
                 httpRequest = (System.Net.HttpWebRequest)System.Net.HttpWebRequest.Create(@file);
                 if (fileLength > 0)  //断点续传核心，设置远程访问文件流的起始位置  
-                    httpRequest.AddRange((int)fileLength);
+                    httpRequest.AddRange(fileLength);
                 ResponseStream = httpRequest.GetResponse().GetResponseStream();
                 byte[] btArray = new byte[512];
                 int contentSize = 0;
